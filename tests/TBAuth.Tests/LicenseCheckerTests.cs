@@ -1,6 +1,5 @@
 using System;
 using Microsoft.Win32;
-using TBAuth;
 using Xunit;
 
 namespace TBAuth.Tests
@@ -19,15 +18,20 @@ namespace TBAuth.Tests
         public LicenseCheckerRegistryTests()
         {
             DeleteKeys();
-            foreach (string key in new[] { InstallKey, CertKey, LicKey })
-            {
-                Registry.LocalMachine.CreateSubKey(key).Close();
-            }
+            CreateKeys();
         }
 
         public void Dispose()
         {
             DeleteKeys();
+        }
+
+        private static void CreateKeys()
+        {
+            foreach (string key in new[] { InstallKey, CertKey, LicKey })
+            {
+                Registry.LocalMachine.CreateSubKey(key).Close();
+            }
         }
 
         private static void DeleteKeys()
@@ -52,9 +56,7 @@ namespace TBAuth.Tests
             DeleteKeys();
             Assert.Equal(0, LicenseChecker.GetLicenseStatus());
 
-            Registry.LocalMachine.CreateSubKey(InstallKey).Close();
-            Registry.LocalMachine.CreateSubKey(CertKey).Close();
-            Registry.LocalMachine.CreateSubKey(LicKey).Close();
+            CreateKeys();
             Assert.True(LicenseChecker.WriteSerialNoAndProductID("1234567890123", "1234567890123"));
             Assert.True(LicenseChecker.WriteCertificationID("00000-00000", false));
             Assert.True(LicenseChecker.WriteLicenseKey("000000000000000", false));
