@@ -14,6 +14,7 @@ namespace TBAuth.Tests
         private const string InstallKey = "Software\\SELREREX\\DourakuV\\ShiteiV";
         private static readonly string CertKey = "Software\\" + LicenseChecker.getCertKey();
         private static readonly string LicKey = "Software\\" + LicenseChecker.getLicKey();
+        private static readonly string[] SetupKeys = { InstallKey, CertKey, LicKey };
 
         public LicenseCheckerRegistryTests()
         {
@@ -28,7 +29,7 @@ namespace TBAuth.Tests
 
         private static void CreateKeys()
         {
-            foreach (string key in new[] { InstallKey, CertKey, LicKey })
+            foreach (string key in SetupKeys)
             {
                 Registry.LocalMachine.CreateSubKey(key).Close();
             }
@@ -36,7 +37,7 @@ namespace TBAuth.Tests
 
         private static void DeleteKeys()
         {
-            foreach (string key in new[] { InstallKey, CertKey, LicKey })
+            foreach (string key in SetupKeys)
             {
                 Registry.LocalMachine.DeleteSubKeyTree(key, false);
             }
