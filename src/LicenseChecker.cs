@@ -929,15 +929,15 @@ namespace TBAuth
                 }
 
                 string nextstr = keyval.Substring(4);
-                string enocodestr2 = nextstr.Substring(0, nextstr.Length - 4);
-                string enocode3 = nextstr.Substring(nextstr.Length - 4);
+                string encodestr2 = nextstr.Substring(0, nextstr.Length - 4);
+                string encode3 = nextstr.Substring(nextstr.Length - 4);
                 // For the example above, nextstr is "CDEFG34HI", the middle is "CDEFG" and the
                 // tail is "34HI". The version "34" must match, and the result is "ABCDEFGHI".
-                if (productver.Substring(2) != enocode3.Substring(0, 2))
+                if (productver.Substring(2) != encode3.Substring(0, 2))
                 {
                     return "";
                 }
-                string result = first2 + enocodestr2 + enocode3.Substring(2);
+                string result = first2 + encodestr2 + encode3.Substring(2);
                 return result;
             }
         }
