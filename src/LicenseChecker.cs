@@ -848,9 +848,9 @@ namespace TBAuth
         }
 
         /// <summary> 暗号化・復号化処理 </summary>
-        private static char GetNo(int Para1, int Para2)
+        private static char GetNo(int digit, int shift)
         {
-            int rv = Para1 + Para2;
+            int rv = digit + shift;
             if (rv >= 10)
             {
                 rv = rv - 10;
